@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using KeyControls;
@@ -148,6 +149,23 @@ public class KeyboardTests
             bool pressed = key.IsPressed;
             PressPhysicalKey(65, 1);
             Assert.False(pressed);
+        });
+    }
+
+    [Fact]
+    public void DraggingWithTheLeftButtonMovesTheWindow()
+    {
+        WithKeyboard((form, seen) =>
+        {
+            MethodInfo down = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+            MethodInfo move = typeof(Control).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance);
+            Point start = form.Location;
+            foreach (MouseButtons button in new[] { MouseButtons.Right, MouseButtons.Left })
+            {
+                down.Invoke(form, new object[] { new MouseEventArgs(button, 1, 10, 5, 0) });
+                move.Invoke(form, new object[] { new MouseEventArgs(button, 0, 40, 25, 0) });
+                Assert.Equal(button == MouseButtons.Left ? new Point(start.X + 30, start.Y + 20) : start, form.Location);
+            }
         });
     }
 }
