@@ -53,7 +53,7 @@ namespace OskKeyboard
                     SetForeColor(key, GetWhite());
                     SetFont(key, font);
                     SetIsRounded(key, true);
-                    SetIsToggle(key, code >= 16 && code <= 18);
+                    SetIsToggle(key, code >= VK_SHIFT && code <= VK_MENU);
                     SetControlLocation(key, new Point(x, top + row * RowHeight));
                     SetControlName(key, Concat("key", code));
                     SetSize(key, new Size(width - Gap, RowHeight - Gap));
